@@ -2,10 +2,6 @@ using System.Windows.Media;
 
 namespace SOLBENEX.Sim.Wpf.Controls;
 
-/// <summary>한 계열: X는 시간 [s] 또는 곡선이면 x축 값, Y는 값.</summary>
-public sealed record ChartSeries(string Name, IReadOnlyList<double> X, IReadOnlyList<double> Y,
-                                 Color Color, bool Dashed = false);
-
 /// <summary>수평 기준선 (한도·정점 마커).</summary>
 public sealed record ChartRefLine(double Y, Color Color, string? Label = null);
 

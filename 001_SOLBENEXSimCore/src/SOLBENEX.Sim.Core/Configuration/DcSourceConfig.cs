@@ -2,8 +2,6 @@ using System.ComponentModel.DataAnnotations;
 
 namespace SOLBENEX.Sim.Core.Configuration;
 
-public enum DcSource { SolarNativeDc, MvDcCollection, SolarWithBess }
-
 /// <summary>
 /// The native DC generation the Main DC Breaker connects (TSG Burbo introduction; CWF2.2 §7.1).
 /// </summary>
