@@ -340,6 +340,7 @@ public sealed class UnitViewModel : INotifyPropertyChanged
         Frame = _sim.Step(0.05);
         OnPropertyChanged(nameof(Config));
         OnPropertyChanged(nameof(GridFrequencyHz));
+        OnPropertyChanged(nameof(GridVoltagePu));
         OnPropertyChanged(nameof(AmbientAirTempC));
         OnPropertyChanged(nameof(CoolingWaterInletC));
         Message = "Engine rebuilt from configuration.";
