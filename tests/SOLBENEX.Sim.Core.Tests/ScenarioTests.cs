@@ -1,6 +1,5 @@
 namespace SOLBENEX.Sim.Core.Tests;
 
-using SOLBENEX.Sim.Core.Configuration;
 using SOLBENEX.Sim.Core.Engine;
 using SOLBENEX.Sim.Core.Scenario;
 using SOLBENEX.Sim.Core.Telemetry;
@@ -9,7 +8,7 @@ public class ScenarioTests
 {
     private static (SolbenexSimulator Sim, ScenarioRunner Runner) Start(Scenario scenario)
     {
-        var sim = new SolbenexSimulator(SolbenexUnitConfig.Default10Mw(), null, TestUnit.StartUtc);
+        var sim = TestUnit.NewSimulator();
         return (sim, new ScenarioRunner(sim, scenario));
     }
 
