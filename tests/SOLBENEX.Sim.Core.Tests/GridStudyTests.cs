@@ -15,6 +15,7 @@ public class GridStudyTests
         {
             var r = GridEventSimulator.Run(GridModel.ForUnit(Unit), ev, Unit);
             Assert.True(Math.Abs(r.NadirWithHz - r.NominalHz) < Math.Abs(r.NadirWithoutHz - r.NominalHz), ev.Key);
+            Assert.Equal(Math.Abs(r.NadirWithoutHz - r.NominalHz) - Math.Abs(r.NadirWithHz - r.NominalHz), r.NadirImprovementHz, 9);
             Assert.True(r.PeakSolbenexMw > 0, ev.Key);
         }
     }

@@ -21,9 +21,9 @@ public sealed record GridEventResult
     public double NadirWithoutHz { get; init; }
     public double NadirWithHz { get; init; }
     public double NadirImprovementHz =>
-        Math.Abs(NadirWithHz - NominalHz) < Math.Abs(NadirWithoutHz - NominalHz)
+        NadirWithoutHz < NominalHz
             ? NadirWithHz - NadirWithoutHz
-            : NadirWithHz - NadirWithoutHz;
+            : NadirWithoutHz - NadirWithHz;
     public double PeakRocofWithoutHzPerSec { get; init; }
     public double PeakRocofWithHzPerSec { get; init; }
     public double PeakSolbenexMw { get; init; }
