@@ -4,8 +4,6 @@ namespace SOLBENEX.Sim.Core.Engine;
 
 public static class SimMath
 {
-    private static TimeZoneInfo? _london;
-
     public static readonly double Sqrt3 = Math.Sqrt(3.0);
 
     public static double Lerp(double a, double b, double t) => a + (b - a) * t;
@@ -49,7 +47,7 @@ public static class SimMath
         DateTime local;
         try
         {
-            local = TimeZoneInfo.ConvertTimeFromUtc(nowUtc, ResolveLondon());
+            local = nowUtc.AddHours(lon / 15.0);   // local mean solar time at the site
         }
         catch
         {
@@ -81,15 +79,5 @@ public static class SimMath
     {
         var s = Math.Clamp(socPct / 100.0, 0.0, 1.0);
         return low + (full - low) * s * s * (3.0 - 2.0 * s);
-    }
-
-    private static TimeZoneInfo ResolveLondon()
-    {
-        if (_london != null) return _london;
-        foreach (var id in new[] { "Europe/London", "GMT Standard Time" })
-        {
-            try { return _london = TimeZoneInfo.FindSystemTimeZoneById(id); } catch { }
-        }
-        return _london = TimeZoneInfo.Utc;
     }
 }
