@@ -10,7 +10,7 @@ public class ProtectionTests
         var sim = TestUnit.NewSimulator(LaunchMode.Synchronised);
         sim.GridFrequencyHz = 46;   // below the 47 Hz band, which trips after 1 s
 
-        Assert.Equal("Online", sim.Step(0.5).State);
+        Assert.Equal("Online", sim.Step(0.4).State);   // short of the 0.5 s RoCoF sustain for the jump
         var frame = sim.Step(1);
         Assert.Equal("Tripped", frame.State);
         Assert.Contains("outside 47-52 Hz band", frame.TripReason);
@@ -58,6 +58,22 @@ public class ProtectionTests
         var frame = sim.Step(1);
         Assert.Equal("Tripped", frame.State);
         Assert.Contains(reason, frame.TripReason);
+    }
+
+    [Fact]
+    public void GridRampReadsItsRateAndASteepOneTripsOnRocof()
+    {
+        var sim = TestUnit.NewSimulator(LaunchMode.Synchronised);
+        var frame = sim.Step(SolbenexSimulator.DefaultStepSec);
+        for (int k = 1; frame.State == "Online" && k <= 20; k++)
+        {
+            sim.GridFrequencyHz = 50 - 1.2 * SolbenexSimulator.DefaultStepSec * k;
+            frame = sim.Step(SolbenexSimulator.DefaultStepSec);
+            if (frame.State == "Online") Assert.Equal(-1.2, frame.RocofHzPerSec, 6);
+        }
+
+        Assert.Equal("Tripped", frame.State);
+        Assert.Contains("RoCoF -1.20 Hz/s", frame.TripReason);
     }
 
     [Fact]

@@ -445,6 +445,9 @@ public sealed class SolbenexSimulator
             // remainder.
             int n = Math.Clamp((int)Math.Ceiling(dtSec / MaxSubStepSec - 1e-9), 1, MaxSubStepsPerCall);
             double sub = dtSec / n;
+            // Grid RoCoF over the whole call, held through each of its sub-steps.
+            _gridRocof = (GridFrequencyHz - _prevGridHz) / dtSec;
+            _prevGridHz = GridFrequencyHz;
             SolbenexFrame last = null!;
             for (int k = 0; k < n; k++) last = StepOnce(sub);
             return last;
@@ -455,8 +458,6 @@ public sealed class SolbenexSimulator
     {
         _clockSec += dtSec;
         _nowUtc    = _nowUtc.AddSeconds(dtSec);
-        _gridRocof = (GridFrequencyHz - _prevGridHz) / dtSec;
-        _prevGridHz = GridFrequencyHz;
 
         Advance();
         double stateElapsed = _clockSec - State.StateEnteredClockSec;
