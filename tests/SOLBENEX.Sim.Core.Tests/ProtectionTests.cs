@@ -1,3 +1,4 @@
+using SOLBENEX.Sim.Core.Configuration;
 using SOLBENEX.Sim.Core.Engine;
 
 namespace SOLBENEX.Sim.Core.Tests;
@@ -74,6 +75,22 @@ public class ProtectionTests
 
         Assert.Equal("Tripped", frame.State);
         Assert.Contains("RoCoF -1.20 Hz/s", frame.TripReason);
+    }
+
+    [Fact]
+    public void SinglePhaseOverCurrentIsRatedAgainstThePhaseVoltage()
+    {
+        var config = SolbenexUnitConfig.Default10Mw();
+        config.AcTopology.PhaseCount = 1;
+        config.GenHead.RatedMva = 8;   // full load is 1.25 x rated, inside the 2 x trip
+        var sim = new SolbenexSimulator(config, null, TestUnit.StartUtc);
+        sim.ApplyLaunchMode(LaunchMode.Synchronised);
+        sim.SetSetpoint("loadpercent", 100);
+
+        var frame = TestUnit.Run(sim, 30);
+
+        Assert.Equal("Online", frame.State);
+        Assert.InRange(frame.PacW, 9.9e6, 10.1e6);
     }
 
     [Fact]

@@ -1547,7 +1547,7 @@ public sealed class SolbenexSimulator
 
         // ---- AC over-current: the highest phase current against the rated armature
         // current; instantaneous. ----
-        double ratedA = Config.GenHead.RatedMva * 1e6 / (SimMath.Sqrt3 * Math.Max(1.0, NominalAcVoltage));   // 3-phase full load approx
+        double ratedA = Config.GenHead.RatedMva * 1e6 / ((Config.AcTopology.PhaseCount > 1 ? SimMath.Sqrt3 : 1.0) * Math.Max(1.0, NominalAcVoltage));   // full load: S / (sqrt3 V_LL), or S / V single-phase
         double acIA   = Math.Max(_iacA, Math.Max(_iacL1, Math.Max(_iacL2, _iacL3)));
         if (acIA > p.OvercurrentTripPu * ratedA)
         {
