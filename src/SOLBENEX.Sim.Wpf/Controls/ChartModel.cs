@@ -2,16 +2,16 @@ using System.Windows.Media;
 
 namespace SOLBENEX.Sim.Wpf.Controls;
 
-/// <summary>수평 기준선 (한도·정점 마커).</summary>
+/// <summary>A horizontal reference line (a limit or peak marker).</summary>
 public sealed record ChartRefLine(double Y, Color Color, string? Label = null);
 
-/// <summary>차트 입력 — ViewModel이 시각화 상태에서 만든 값.</summary>
+/// <summary>Chart input: the values the view model builds from the state it shows.</summary>
 public sealed class ChartModel
 {
     public string Title { get; init; } = "";
     public string XLabel { get; init; } = "";
     public string YLabel { get; init; } = "";
-    /// <summary>null이면 데이터로 자동.</summary>
+    /// <summary>Taken from the data when null.</summary>
     public double? YMin { get; init; }
     public double? YMax { get; init; }
     public IReadOnlyList<ChartSeries> Series { get; init; } = Array.Empty<ChartSeries>();

@@ -5,8 +5,8 @@ using WpfControl = System.Windows.Controls.UserControl;
 
 namespace SOLBENEX.Sim.Wpf.Controls;
 
-/// <summary>게이지 계기 — 270° 호, 위험 구간 적색, 바늘.
-/// 눈금은 코드로 Canvas 위에 그린다.</summary>
+/// <summary>Dial gauge: a 270° arc, the danger zone in red, a needle.
+/// The ticks are drawn on a Canvas in code.</summary>
 public partial class Gauge : WpfControl
 {
     private static readonly Brush NeedleNormal = new SolidColorBrush(Color.FromRgb(0xF1, 0xF5, 0xF9));
@@ -40,7 +40,7 @@ public partial class Gauge : WpfControl
     public string Label { get => (string)GetValue(LabelProperty); set => SetValue(LabelProperty, value); }
     public string Units { get => (string)GetValue(UnitsProperty); set => SetValue(UnitsProperty, value); }
     public string Format { get => (string)GetValue(FormatProperty); set => SetValue(FormatProperty, value); }
-    /// <summary>이 값 이상이면 바늘과 값이 적색(과부하 구간).</summary>
+    /// <summary>At or above this value the needle and the value turn red (the overload zone).</summary>
     public double RedFrom { get => (double)GetValue(RedFromProperty); set => SetValue(RedFromProperty, value); }
 
     public Gauge()
@@ -51,7 +51,7 @@ public partial class Gauge : WpfControl
         Loaded += (_, _) => { BuildTicks(); BuildRedZone(); Update(); };
     }
 
-    private const double StartAngle = -135.0, Sweep = 270.0; // 위 = 0°, 시계방향
+    private const double StartAngle = -135.0, Sweep = 270.0; // up = 0°, clockwise
 
     private static void OnChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
@@ -66,7 +66,7 @@ public partial class Gauge : WpfControl
     private static (double X, double Y) Polar(double angleDeg, double radius)
     {
         var a = angleDeg * Math.PI / 180.0;
-        return (50 + radius * Math.Sin(a), 50 - radius * Math.Cos(a));   // 12시가 0°
+        return (50 + radius * Math.Sin(a), 50 - radius * Math.Cos(a));   // 12 o'clock is 0°
     }
 
     private void Update()
@@ -84,7 +84,7 @@ public partial class Gauge : WpfControl
     private void BuildTicks()
     {
         TicksLayer.Children.Clear();
-        for (var i = 0; i <= 10; i++)                       // 11개 눈금 (큰 눈금 = 5의 배수)
+        for (var i = 0; i <= 10; i++)                       // 11 ticks (a major tick every 5)
         {
             var a = AngleAt(i / 10.0);
             var major = i % 5 == 0;

@@ -5,7 +5,7 @@ using WpfControl = System.Windows.Controls.UserControl;
 
 namespace SOLBENEX.Sim.Wpf.Controls;
 
-/// <summary>상태 램프 — On이면 방사형 그라디언트와 글로, 아니면 꺼진 색.</summary>
+/// <summary>Status lamp: a radial gradient and a glow when On, otherwise the off colour.</summary>
 public partial class Lamp : WpfControl
 {
     public static readonly DependencyProperty OnProperty =
@@ -44,7 +44,7 @@ public partial class Lamp : WpfControl
         if (On)
         {
             var c = OnColor;
-            // 방사형 그라디언트 — 밝은 중심, 채도 있는 가장자리
+            // Radial gradient: a bright centre, a saturated edge
             var grad = new RadialGradientBrush { GradientOrigin = new Point(0.35, 0.35) };
             grad.GradientStops.Add(new GradientStop(Lighten(c, 0.55), 0));
             grad.GradientStops.Add(new GradientStop(c, 1));

@@ -6,14 +6,14 @@ using Shapes = System.Windows.Shapes;
 
 namespace SOLBENEX.Sim.Wpf.Controls;
 
-/// <summary>중립 라인 차트 — 여러 계열 공통 시간축, 수평 기준선, 축 눈금. 외부 차트 라이브러리 0개.</summary>
+/// <summary>Plain line chart: several series on a shared time axis, horizontal reference lines and axis ticks, with no outside chart library.</summary>
 public partial class LineChart : UserControl
 {
     private static readonly Brush Axis = Frozen(Color.FromRgb(0x2B, 0x3A, 0x55));
     private static readonly Brush Grid = Frozen(Color.FromRgb(0x18, 0x24, 0x3A));
     private static readonly Brush Text = Frozen(Color.FromRgb(0x7D, 0x93, 0xB8));
 
-    /// <summary>ViewModel이 갱신 — 모델이 바뀌면 다시 그림.</summary>
+    /// <summary>Set by the view model; the chart redraws when the model changes.</summary>
     public static readonly DependencyProperty ModelProperty =
         DependencyProperty.Register(nameof(Model), typeof(ChartModel), typeof(LineChart),
             new PropertyMetadata(null, OnModelChanged));
@@ -45,7 +45,7 @@ public partial class LineChart : UserControl
         var plotW = Math.Max(1, w - XPad - 10);
         var plotH = Math.Max(1, h - Pad - XLabel);
 
-        // 데이터 범위
+        // Data range
         var xMin = double.MaxValue;
         var xMax = double.MinValue;
         var yMin = m.YMin ?? double.MaxValue;
@@ -73,9 +73,9 @@ public partial class LineChart : UserControl
         double X(double vx) => XPad + (xMax > xMin ? (vx - xMin) / (xMax - xMin) : 0) * plotW;
         double Y(double vy) => Pad + (1 - (yMax > yMin ? (vy - yMin) / (yMax - yMin) : 0)) * plotH;
 
-        // 축과 눈금
-        AddLine(XPad, Pad, XPad, Pad + plotH, Axis, 1);                 // y축
-        AddLine(XPad, Pad + plotH, XPad + plotW, Pad + plotH, Axis, 1); // x축
+        // Axes and ticks
+        AddLine(XPad, Pad, XPad, Pad + plotH, Axis, 1);                 // y axis
+        AddLine(XPad, Pad + plotH, XPad + plotW, Pad + plotH, Axis, 1); // x axis
         for (var i = 0; i <= 4; i++)
         {
             var vy = yMin + (yMax - yMin) * i / 4.0;
@@ -91,7 +91,7 @@ public partial class LineChart : UserControl
         if (!string.IsNullOrEmpty(m.YLabel))
             AddText(m.YLabel, XPad, 6, plotW, TextAlignment.Right);
 
-        // 기준선
+        // Reference lines
         foreach (var r in m.RefLines)
         {
             var py = Y(r.Y);
@@ -106,7 +106,7 @@ public partial class LineChart : UserControl
                 AddText(lab, XPad + 4, py - 14, plotW - 8, TextAlignment.Left, new SolidColorBrush(r.Color));
         }
 
-        // 계열
+        // Series
         foreach (var s in m.Series)
         {
             var pts = new PointCollection();
@@ -126,7 +126,7 @@ public partial class LineChart : UserControl
         }
     }
 
-    /// <summary>눈금 간격에 맞춘 수치 형식.</summary>
+    /// <summary>Number format to suit the tick spacing.</summary>
     private static string ChooseFormat(double span)
         => span >= 100 ? "0" : span >= 5 ? "0.0" : span >= 0.5 ? "0.00" : "0.000";
 
