@@ -38,7 +38,7 @@ public partial class Breaker : UserControl
     public string Label { get => (string)GetValue(LabelProperty); set => SetValue(LabelProperty, value); }
 
     /// <summary>Raised when the operator clicks the switch.</summary>
-    public event System.EventHandler<ToggledEventArgs>? Toggled;
+    public event EventHandler<ToggledEventArgs>? Toggled;
 
     private static readonly Brush ClosedBrush = Freeze(Color.FromRgb(0x16, 0xA3, 0x4A));
     private static readonly Brush OpenBrush = Freeze(Color.FromRgb(0x47, 0x55, 0x69));
@@ -86,7 +86,7 @@ public partial class Breaker : UserControl
 }
 
 /// <summary>Raised when a Breaker is clicked.</summary>
-public sealed class ToggledEventArgs(string breakerId, bool desiredClosed) : System.EventArgs
+public sealed class ToggledEventArgs(string breakerId, bool desiredClosed) : EventArgs
 {
     public string BreakerId { get; } = breakerId;
     public bool DesiredClosed { get; } = desiredClosed;

@@ -1,8 +1,6 @@
 namespace SOLBENEX.Sim.Wpf.Controls;
 
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
-using System.Windows;
 using System.Windows.Media;
 
 /// <summary>
@@ -13,7 +11,7 @@ public sealed class ChartSeries
 {
     public string Name { get; init; } = "";
     public Color Color { get; init; } = Colors.White;
-    public IReadOnlyList<double> X { get; init; } = System.Array.Empty<double>();
-    public IReadOnlyList<double> Y { get; init; } = System.Array.Empty<double>();
+    public IReadOnlyList<double> X { get; init; } = Array.Empty<double>();
+    public IReadOnlyList<double> Y { get; init; } = Array.Empty<double>();
     public bool Dashed { get; init; }
 }

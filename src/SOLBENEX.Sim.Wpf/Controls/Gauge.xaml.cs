@@ -1,13 +1,12 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using WpfControl = System.Windows.Controls.UserControl;
 
 namespace SOLBENEX.Sim.Wpf.Controls;
 
 /// <summary>Dial gauge: a 270° arc, the danger zone in red, a needle.
 /// The ticks are drawn on a Canvas in code.</summary>
-public partial class Gauge : WpfControl
+public partial class Gauge : UserControl
 {
     private static readonly Brush NeedleNormal = new SolidColorBrush(Color.FromRgb(0xF1, 0xF5, 0xF9));
     private static readonly Brush NeedleDanger = new SolidColorBrush(Color.FromRgb(0xEF, 0x44, 0x44));
@@ -78,7 +77,7 @@ public partial class Gauge : WpfControl
         LabelText.Text = Label;
         bool danger = !double.IsNaN(RedFrom) && Value >= RedFrom;
         Needle.Fill = danger ? NeedleDanger : NeedleNormal;
-        ValueText.Foreground = danger ? NeedleDanger : System.Windows.Media.Brushes.White;
+        ValueText.Foreground = danger ? NeedleDanger : Brushes.White;
     }
 
     private void BuildTicks()
@@ -105,10 +104,10 @@ public partial class Gauge : WpfControl
         var fStart = Math.Clamp((RedFrom - Minimum) / (Maximum - Minimum), 0, 1);
         var (x0, y0) = Polar(AngleAt(fStart), 40);
         var (x1, y1) = Polar(AngleAt(1), 40);
-        var fig = new System.Windows.Media.PathFigure { StartPoint = new System.Windows.Point(x0, y0) };
-        fig.Segments.Add(new System.Windows.Media.ArcSegment(new System.Windows.Point(x1, y1),
-            new System.Windows.Size(40, 40), 0,
+        var fig = new PathFigure { StartPoint = new Point(x0, y0) };
+        fig.Segments.Add(new ArcSegment(new Point(x1, y1),
+            new Size(40, 40), 0,
             isLargeArc: (1 - fStart) * Sweep > 180, SweepDirection.Clockwise, true));
-        RedZone.Data = new System.Windows.Media.PathGeometry(new[] { fig });
+        RedZone.Data = new PathGeometry(new[] { fig });
     }
 }

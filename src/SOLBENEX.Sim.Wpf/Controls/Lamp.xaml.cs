@@ -1,12 +1,11 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using WpfControl = System.Windows.Controls.UserControl;
 
 namespace SOLBENEX.Sim.Wpf.Controls;
 
 /// <summary>Status lamp: a radial gradient and a glow when On, otherwise the off colour.</summary>
-public partial class Lamp : WpfControl
+public partial class Lamp : UserControl
 {
     public static readonly DependencyProperty OnProperty =
         DependencyProperty.Register(nameof(On), typeof(bool), typeof(Lamp),
