@@ -4,6 +4,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using System.Windows.Media;
 using System.Windows.Threading;
 using SOLBENEX.Sim.Core.Configuration;
 using SOLBENEX.Sim.Core.Engine;
@@ -31,22 +32,22 @@ public sealed class UnitViewModel : INotifyPropertyChanged
     public SoundBank Sound { get; } = new();
 
     // History for the trend charts.
-    private readonly System.Collections.Generic.List<double> _ht = new(), _hf = new(), _hgf = new(),
+    private readonly List<double> _ht = new(), _hf = new(), _hgf = new(),
         _hpac = new(), _hpdc = new(), _hstat = new(), _hoil = new(), _hbear = new(), _hdc = new(), _hiner = new(), _hvib = new(),
         _hpsol = new(), _hpbatt = new(), _hsoc = new(), _hrocof = new();
     private int _tickN;
     private const int HistCap = 600;
 
     // The event log, fed by SolbenexSimulator.EventsAfter() after each step.
-    public System.Collections.ObjectModel.ObservableCollection<SOLBENEX.Sim.Core.Telemetry.SimEvent> Events { get; } = new();
+    public ObservableCollection<SimEvent> Events { get; } = new();
     private long _lastEventSeq;
 
     public UnitViewModel(SolbenexUnitConfig? config = null)
     {
         _sim = new SolbenexSimulator(config ?? SolbenexUnitConfig.Default10Mw(), null, DateTime.UtcNow);
-        _frame = _sim.Step(0.05);
+        _frame = _sim.Step(SolbenexSimulator.DefaultStepSec);
 
-        _timer = new DispatcherTimer(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(50) };
+        _timer = new DispatcherTimer(DispatcherPriority.Render) { Interval = TimeSpan.FromSeconds(SolbenexSimulator.DefaultStepSec) };
         _timer.Tick += (_, _) => Tick();
         _timer.Start();
     }
@@ -99,7 +100,7 @@ public sealed class UnitViewModel : INotifyPropertyChanged
 
     private void Tick()
     {
-        var frame = _sim.Step(0.05);
+        var frame = _sim.Step(SolbenexSimulator.DefaultStepSec);
         Cue(frame);
         Frame = frame;
         PullEvents();
@@ -126,7 +127,7 @@ public sealed class UnitViewModel : INotifyPropertyChanged
 
     private void RecordHistory(SolbenexFrame f)
     {
-        void Push(System.Collections.Generic.List<double> l, double v) { l.Add(v); if (l.Count > HistCap) l.RemoveAt(0); }
+        void Push(List<double> l, double v) { l.Add(v); if (l.Count > HistCap) l.RemoveAt(0); }
         Push(_ht, f.ClockSec);
         Push(_hf, f.FreqHz);
         Push(_hgf, GridFrequencyHz);
@@ -205,19 +206,19 @@ public sealed class UnitViewModel : INotifyPropertyChanged
     }
 
     // Series colours.
-    private static readonly System.Windows.Media.Color CFreq = System.Windows.Media.Color.FromRgb(56, 189, 248);
-    private static readonly System.Windows.Media.Color CGrid = System.Windows.Media.Color.FromRgb(148, 163, 184);
-    private static readonly System.Windows.Media.Color CExport = System.Windows.Media.Color.FromRgb(34, 197, 94);
-    private static readonly System.Windows.Media.Color CDc = System.Windows.Media.Color.FromRgb(245, 158, 11);
-    private static readonly System.Windows.Media.Color CStator = System.Windows.Media.Color.FromRgb(239, 68, 68);
-    private static readonly System.Windows.Media.Color COil = System.Windows.Media.Color.FromRgb(245, 158, 11);
-    private static readonly System.Windows.Media.Color CBear = System.Windows.Media.Color.FromRgb(56, 189, 248);
-    private static readonly System.Windows.Media.Color CDcT = System.Windows.Media.Color.FromRgb(167, 139, 250);
-    private static readonly System.Windows.Media.Color CRef = System.Windows.Media.Color.FromRgb(100, 116, 139);
-    private static readonly System.Windows.Media.Color CSol = System.Windows.Media.Color.FromRgb(250, 204, 21);
-    private static readonly System.Windows.Media.Color CBatt = System.Windows.Media.Color.FromRgb(45, 212, 191);
-    private static readonly System.Windows.Media.Color CSoc = System.Windows.Media.Color.FromRgb(52, 211, 153);
-    private static readonly System.Windows.Media.Color CRocof = System.Windows.Media.Color.FromRgb(244, 114, 182);
+    private static readonly Color CFreq = Color.FromRgb(56, 189, 248);
+    private static readonly Color CGrid = Color.FromRgb(148, 163, 184);
+    private static readonly Color CExport = Color.FromRgb(34, 197, 94);
+    private static readonly Color CDc = Color.FromRgb(245, 158, 11);
+    private static readonly Color CStator = Color.FromRgb(239, 68, 68);
+    private static readonly Color COil = Color.FromRgb(245, 158, 11);
+    private static readonly Color CBear = Color.FromRgb(56, 189, 248);
+    private static readonly Color CDcT = Color.FromRgb(167, 139, 250);
+    private static readonly Color CRef = Color.FromRgb(100, 116, 139);
+    private static readonly Color CSol = Color.FromRgb(250, 204, 21);
+    private static readonly Color CBatt = Color.FromRgb(45, 212, 191);
+    private static readonly Color CSoc = Color.FromRgb(52, 211, 153);
+    private static readonly Color CRocof = Color.FromRgb(244, 114, 182);
 
     /// <summary>
     /// Grid-event study: for one event, run the unit WITHOUT and WITH grid-forming BESS
@@ -277,7 +278,7 @@ public sealed class UnitViewModel : INotifyPropertyChanged
             if (!_prevWarn) { Sound.Warn(); _warnTimer = 0; }
             else
             {
-                _warnTimer += 0.05;
+                _warnTimer += SolbenexSimulator.DefaultStepSec;
                 if (_warnTimer >= 6.0) { Sound.Warn(); _warnTimer = 0; }
             }
         }
@@ -307,14 +308,13 @@ public sealed class UnitViewModel : INotifyPropertyChanged
     /// <summary>Operating-mode-selector launch (OM 5): start the unit already running.</summary>
     public void LaunchInMode(LaunchMode mode)
     {
-        var config = _sim.Config;
-        _sim = new SolbenexSimulator(config, null, DateTime.UtcNow);
+        _sim = new SolbenexSimulator(_sim.Config, null, DateTime.UtcNow);
         _sim.ApplyLaunchMode(mode);
 
         _lastEventSeq = 0;
         Events.Clear();
         ClearTrends();
-        Frame = _sim.Step(0.05);
+        Frame = _sim.Step(SolbenexSimulator.DefaultStepSec);
         Running = true;
         OnPropertyChanged(nameof(Config));
         OnPropertyChanged(nameof(GridFrequencyHz));
@@ -327,7 +327,7 @@ public sealed class UnitViewModel : INotifyPropertyChanged
     /// <summary>String overload for views that name the mode.</summary>
     public void LaunchInMode(string modeName)
     {
-        if (System.Enum.TryParse<LaunchMode>(modeName, out var mode)) LaunchInMode(mode);
+        if (Enum.TryParse<LaunchMode>(modeName, out var mode)) LaunchInMode(mode);
     }
 
     /// <summary>Rebuild with a new configuration (e.g. switching signal source).</summary>
@@ -337,7 +337,7 @@ public sealed class UnitViewModel : INotifyPropertyChanged
         _lastEventSeq = 0;
         Events.Clear();
         ClearTrends();
-        Frame = _sim.Step(0.05);
+        Frame = _sim.Step(SolbenexSimulator.DefaultStepSec);
         OnPropertyChanged(nameof(Config));
         OnPropertyChanged(nameof(GridFrequencyHz));
         OnPropertyChanged(nameof(GridVoltagePu));
