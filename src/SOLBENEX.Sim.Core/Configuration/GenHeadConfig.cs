@@ -26,7 +26,7 @@ public sealed class GenHeadConfig
     /// <summary>Nominal grid frequency the synchronous speed (60·f/p) is tied to.</summary>
     [Range(45, 65)] public double RatedFrequencyHz { get; set; } = 50;
 
-    // Per-unit reactances / resistance — rotor-referred unit base (XAuth.md).
+    // Per-unit reactances / resistance — rotor-referred unit base.
     [Range(0.1, 4.0)] public double SynchronousReactanceXdPu { get; set; } = 1.8;
     [Range(0.05, 1.0)] public double TransientReactanceXdPu { get; set; } = 0.30;
     [Range(0.01, 0.6)] public double SubtransientReactanceXdPu { get; set; } = 0.20;

@@ -13,7 +13,7 @@ public sealed class LubeConfig
     /// <summary>Total oil charge — TSG Burbo states "400L, TSG" (§3.3).</summary>
     [Range(10, 10_000)] public double OilSumpLitres { get; set; } = 400;
     /// <summary>Heated oil target — the 52 °C heater-off set-point the pre-energization chain drives
-    /// to (SOLBENEX 5–7 MW-DC commissioning report foot 1; intent_gap_register #8).</summary>
+    /// to (SOLBENEX 5–7 MW-DC commissioning report foot 1).</summary>
     [Range(30, 90)] public double OilHeatedTargetC { get; set; } = 52;
     /// <summary>Warm-up low-pass time constant (s) feeding the oil node (PQI Burbo §3).</summary>
     [Range(30, 3600)] public double OilWarmupTauSec { get; set; } = 780;

@@ -8,12 +8,12 @@ namespace SOLBENEX.Sim.Core.Engine;
 /// <summary>
 /// The mutable truth of one SOLBENEX Unit at a simulated instant. Owned by the timeline, written
 /// by the physics engine, read by the telemetry/analytics producers each tick. Has no
-/// thread-safety — per `.cursor/rules/physics-model.mdc` the timeline is the single serialized
+/// thread-safety — the timeline is the single serialized
 /// writer; producers copy a snapshot rather than reading while the tick mutates.
 /// </summary>
 public sealed class UnitState
 {
-    // ---- commanded state (the simulated unit is *commanded* — SIM-04 FR-005/006/007) ----------
+    // ---- commanded state (the simulated unit is *commanded*) ----------
     /// <summary>Current state of the unit's start/stop sequence.</summary>
     public OperationalState State { get; set; }
     /// <summary>Entry time of the current <see cref="State"/> — drives the acquire/commit dwells.</summary>
@@ -32,7 +32,7 @@ public sealed class UnitState
     public string QMode { get; set; } = "Auto";
     /// <summary>String selector: "Auto" or "Manual" — forces the field-forcing excitation magnitude.</summary>
     public string ExcitationMode { get; set; } = "Auto";
-    /// <summary>String selector: Auto / Manual / Voltage Control (SIM-04 op-mode taxonomy).</summary>
+    /// <summary>String selector: Auto / Manual / Voltage Control.</summary>
     public string OperationMode { get; set; } = "Auto";
     /// <summary>String selector: Auto (energize AC topology) / Manual (hold terminals) / Voltage Offset.</summary>
     public string VoltageControlMode { get; set; } = "Auto";
