@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using SOLBENEX.Sim.Core.Configuration;
 using SOLBENEX.Sim.Core.Telemetry;
 
@@ -31,7 +30,7 @@ public sealed class SolbenexSimulator
     private double   _vdcInV;
     private double   _idcInA;
     private double   _vdcBusV;
-    private double   _genLoadPct;
+    private double   _genLoadFrac;
     private double   _activeFrac;
     private double   _genHz;
     private double   _gridRocof;
@@ -139,10 +138,10 @@ public sealed class SolbenexSimulator
                     break;
 
                 case LaunchMode.Supporting:
-                    /* OM 3.10: a flask dedicated to feeding a third-party sector grid,
-                     * fed from this site. NOT a colder thermal state  -  those flasks sit
+                    /* OM 3.10: a unit dedicated to feeding a third-party sector grid,
+                     * fed from this site. NOT a colder thermal state  -  those units sit
                      * at the same warm 'Online' readings as any other machine. The
-                     * distinguishing fact is the demanded load: a supporting flask
+                     * distinguishing fact is the demanded load: a supporting unit
                      * runs at the bottom of the platform's envelope (OM 3.10), i.e.
                      * ~50 % NP. */
                     Commission();
@@ -216,7 +215,7 @@ public sealed class SolbenexSimulator
     public InterlockResult SetMode(string control, string mode)
     {
         static bool Valid(string v, string[] set) => Array.Exists(set, s => s == v);
-        string[] avrSet = { "Auto", "Manual" };
+        string[] autoManualSet = { "Auto", "Manual" };
         string[] voltSet = { "Auto", "Offset", "Manual" };
         string[] ovrSet = { "Auto", "Override" };
 
@@ -225,16 +224,16 @@ public sealed class SolbenexSimulator
             switch (control?.ToLowerInvariant())
             {
                 case "avr":
-                    if (!Valid(mode, avrSet)) return Blocked("AVR: invalid mode " + mode);
+                    if (!Valid(mode, autoManualSet)) return Blocked("AVR: invalid mode " + mode);
                     State.AvrMode = mode; break;
                 case "q":
-                    if (!Valid(mode, avrSet)) return Blocked("Q: invalid mode " + mode);
+                    if (!Valid(mode, autoManualSet)) return Blocked("Q: invalid mode " + mode);
                     State.QMode = mode; break;
                 case "excitation":
-                    if (!Valid(mode, avrSet)) return Blocked("Excitation: invalid mode " + mode);
+                    if (!Valid(mode, autoManualSet)) return Blocked("Excitation: invalid mode " + mode);
                     State.ExcitationMode = mode; break;
                 case "operation":
-                    if (!Valid(mode, avrSet)) return Blocked("Operation: invalid mode " + mode);
+                    if (!Valid(mode, autoManualSet)) return Blocked("Operation: invalid mode " + mode);
                     State.OperationMode = mode; break;
                 case "voltagecontrol":
                     if (!Valid(mode, voltSet)) return Blocked("VoltageControl: invalid mode " + mode);
@@ -603,7 +602,7 @@ public sealed class SolbenexSimulator
     {
         double genHeadRpm   = State.ShaftRpm / Config.Gearbox.ShaftToGenRatio;
         double storedMj     = Config.Shaft.StoredEnergyMjAt(State.ShaftRpm);
-        double storedMws    = storedMj / 1000.0;
+        double inertiaGvas  = storedMj / 1000.0;
 
         return new SolbenexFrame
         {
@@ -633,7 +632,7 @@ public sealed class SolbenexSimulator
             RocofHzPerSec       = State.RocofHzPerSec,
             ShaftRpm            = State.ShaftRpm,
             GenHeadRpm          = genHeadRpm,
-            InertiaGvas         = storedMws,
+            InertiaGvas         = inertiaGvas,
             StoredEnergyMjs     = storedMj,
             RideThroughSec      = Config.RideThroughSec,           // constant: sized at sync (OM 1)
             RimSpeedMps         = Config.Shaft.RimSpeedMps(State.ShaftRpm),
@@ -743,7 +742,7 @@ public sealed class SolbenexSimulator
         double targetW      = State.OperationMode == "Manual"
                               ? State.PowerTargetMw * 1e6
                               : Config.EffectiveNameplateMw * State.LoadPercent / 100.0 * 1e6;
-        targetW = Math.Clamp(targetW, 0, Config.EffectiveNameplateMw * 1e6);
+        targetW = Math.Clamp(targetW, 0, nameplateW);
 
         _deRateFactor = 1.0;
         double deRateBand = Config.Protection.StatorDerateC - Config.Protection.StatorTripC;  // negative
@@ -778,14 +777,14 @@ public sealed class SolbenexSimulator
                 _qVar = Math.Clamp(_peW * Math.Tan(Math.Acos(Math.Clamp(_pf, 0.01, 1.0))), -qLimit, qLimit);
             }
 
-            _genLoadPct = nameplateW > 0 ? _peW / nameplateW : 0.0;
+            _genLoadFrac = nameplateW > 0 ? _peW / nameplateW : 0.0;
         }
         else
         {
             _peW        = 0;
             _qVar       = 0;
             _pf         = 1.0;
-            _genLoadPct = 0;
+            _genLoadFrac = 0;
             State.ExportPowerW = 0;
         }
     }
@@ -886,12 +885,11 @@ public sealed class SolbenexSimulator
         }
 
         State.DriveTorqueNm = requested;
-        double fWindage = windage;
         double fLoad    = omega > 1e-3 ? genLoadW / omega : 0;                  // at the shaft
         double fBrake   = State.BrakeEngaged ? 6.0 * drive.RatedTorqueNm * Math.Max(0, omega)
                                                     / Math.Max(1.0, RpmToRad(Config.SynchronousShaftRpm)) : 0;
 
-        double alpha = (requested - fWindage - fLoad - fBrake) / jShaft;
+        double alpha = (requested - windage - fLoad - fBrake) / jShaft;
         omega = Math.Max(0, omega + alpha * dt);
         State.ShaftRpm = RadToRpm(omega);
 
@@ -943,7 +941,7 @@ public sealed class SolbenexSimulator
         {
             State.FreqHz             = GridFrequencyHz;
             State.RocofHzPerSec      = _gridRocof;
-            State.PhaseAngleDeg      = (_genLoadPct - 0.5) * 4.0;  // small synchroscope idle wander
+            State.PhaseAngleDeg      = (_genLoadFrac - 0.5) * 4.0;  // small synchroscope idle wander
             return;
         }
 
@@ -1057,8 +1055,8 @@ public sealed class SolbenexSimulator
         _vRectLL = _iRect1 = _iRect2 = _iRect3 = 0;
 
         long bucket = (long)(_clockSec / 300.0);
-        double phaseOff(long k) => (SimMath.StableRandom(bucket * 31337L + k) - 0.5) * 0.10;
-        double o1 = phaseOff(1), o2 = phaseOff(2), o3 = phaseOff(3);
+        double PhaseOffset(long k) => (SimMath.StableRandom(bucket * 31337L + k) - 0.5) * 0.10;
+        double o1 = PhaseOffset(1), o2 = PhaseOffset(2), o3 = PhaseOffset(3);
         double mean = (o1 + o2 + o3) / 3.0;
 
         bool online = State.State == OperationalState.Online;
@@ -1191,9 +1189,8 @@ public sealed class SolbenexSimulator
 
         // Stator rises with field and load above the cooling-water inlet; losing the
         // coolant pumps worsens the rise.
-        double genLoadFrac = _genLoadPct;
         bool fieldOn  = State.FieldFluxPu > 0.05;
-        double heatRise    = genHead.StatorRiseAtRatedC * ((fieldOn ? 0.12 : 0.0) + genLoadFrac * genLoadFrac)
+        double heatRise    = genHead.StatorRiseAtRatedC * ((fieldOn ? 0.12 : 0.0) + _genLoadFrac * _genLoadFrac)
                                                         * (_coolPumpFrac > 0 ? 1.0 : 1.8);
         if (AcStatorHeaterActive) heatRise += 8.0;            // stator heater holds it off the frost
         double statorTarget = (stopped && !AcStatorHeaterActive) ? cwInletC : cwInletC + heatRise;
@@ -1202,7 +1199,7 @@ public sealed class SolbenexSimulator
         // Closed coolant loop; no pump = no forced circulation.
         double coolantTarget = (stopped || State.State == OperationalState.Tripped)
                                ? cwInletC
-                               : cwInletC + 18.0 * _genLoadPct + (_coolPumpFrac > 0 ? 0 : 9.0);
+                               : cwInletC + 18.0 * _genLoadFrac + (_coolPumpFrac > 0 ? 0 : 9.0);
         State.CoolantTempC = SimMath.FirstOrderLag(State.CoolantTempC, coolantTarget, 90.0, dt);
 
         // Lube oil: at rest the sump is either held up by the oil heater or drifts to
@@ -1232,7 +1229,7 @@ public sealed class SolbenexSimulator
         }
         else
         {
-            oilTarget = ambient + (18.0 + _genLoadPct * 18.0 + _activeFrac * 10.0) * oilPumpPower;
+            oilTarget = ambient + (18.0 + _genLoadFrac * 18.0 + _activeFrac * 10.0) * oilPumpPower;
             oilTauSec = 120.0;
         }
         State.OilTempC = SimMath.FirstOrderLag(State.OilTempC, oilTarget, oilTauSec, dt);
@@ -1240,7 +1237,7 @@ public sealed class SolbenexSimulator
         double dcFanPower = _dcFanFrac > 0 ? 1.0 : 1.7;
         double dcBusTarget = idle
                               ? ambient + (DcStatorHeaterActive ? 6.0 : 0)
-                              : ambient + (20.0 + _genLoadPct * 15.0) * dcFanPower;
+                              : ambient + (20.0 + _genLoadFrac * 15.0) * dcFanPower;
         State.DcBusTempC = SimMath.FirstOrderLag(State.DcBusTempC, dcBusTarget, 100.0, dt);
 
         // Gearbox: gop pumps oil through the box + its heat exchanger.
@@ -1263,7 +1260,7 @@ public sealed class SolbenexSimulator
     private AuxReadouts BuildAux()
     {
         long bucket = (long)(_clockSec / 5.0);
-        double seed(long k, double a) => SimMath.StableOffset(bucket * 7919L + k, a);
+        double Jitter(long k, double a) => SimMath.StableOffset(bucket * 7919L + k, a);
 
         bool stopped = State.State is OperationalState.Stopped or OperationalState.Tripped;
         var protection = Config.Protection;
@@ -1281,27 +1278,27 @@ public sealed class SolbenexSimulator
 
         // Pump flow & pressure follow the running pumps and the shaft speed; low flow
         // with Main DC closed raises the flow alarm.
-        double oilFlow = _oilPumpFrac > 0 ? _oilPumpFrac * (65.0 + _activeFrac * 35.0) + seed(17, 1.2) : 0;
+        double oilFlow = _oilPumpFrac > 0 ? _oilPumpFrac * (65.0 + _activeFrac * 35.0) + Jitter(17, 1.2) : 0;
         bool   oilLow  = State.MainDcClosed && oilFlow < protection.OilFlowAlarmLpm;
-        double coolFlow = _coolPumpFrac > 0 ? _coolPumpFrac * (120.0 + _activeFrac * 60.0) + seed(23, 2.0) : 0;
+        double coolFlow = _coolPumpFrac > 0 ? _coolPumpFrac * (120.0 + _activeFrac * 60.0) + Jitter(23, 2.0) : 0;
         bool   coolLow  = State.MainDcClosed && coolFlow < protection.CoolantFlowAlarmLpm;
 
         double omega = RpmToRad(State.ShaftRpm);
         double torqueShaft = omega > 1e-3 ? _pMechW / omega : 0;
         double vline = Config.AcTopology.PhaseToPhaseV;
 
-        var aux = new AuxReadouts
+        return new AuxReadouts
         {
             OilTempC             = State.OilTempC,
-            OilPressureBarA      = _oilPumpFrac > 0 ? 3.4 + _activeFrac * 0.4 + seed(12, 1.0) : 0,
-            OilPressureBarB      = _oilPumpFrac > 0 ? 3.4 + _activeFrac * 0.4 + seed(13, 1.0) : 0,
-            OilPressurePumpA     = PumpRuns("a2-op1") ? 4.1 + seed(14, 0.08) : 0,
-            OilPressurePumpB     = PumpRuns("a2-op2") ? 4.1 + seed(15, 0.08) : 0,
-            OilLevelL            = 380.0 + seed(16, 1.5),
+            OilPressureBarA      = _oilPumpFrac > 0 ? 3.4 + _activeFrac * 0.4 + Jitter(12, 1.0) : 0,
+            OilPressureBarB      = _oilPumpFrac > 0 ? 3.4 + _activeFrac * 0.4 + Jitter(13, 1.0) : 0,
+            OilPressurePumpA     = PumpRuns("a2-op1") ? 4.1 + Jitter(14, 0.08) : 0,
+            OilPressurePumpB     = PumpRuns("a2-op2") ? 4.1 + Jitter(15, 0.08) : 0,
+            OilLevelL            = 380.0 + Jitter(16, 1.5),
             OilFlowLpm           = oilFlow,
             OilFlowAlarm         = oilLow,
             CoolantTempC         = State.CoolantTempC,
-            CoolantPressurePsi   = _coolPumpFrac > 0 ? 36.0 + seed(22, 0.6) : 0,
+            CoolantPressurePsi   = _coolPumpFrac > 0 ? 36.0 + Jitter(22, 0.6) : 0,
             CoolantFlowLpm       = coolFlow,
             CoolantFlowAlarm     = coolLow,
             GearboxInputRpm      = State.ShaftRpm,
@@ -1309,7 +1306,7 @@ public sealed class SolbenexSimulator
             GearboxTorqueNm      = torqueShaft,
             GearboxOilTempC      = State.GearboxOilTempC,
             DcBusTempC           = State.DcBusTempC,
-            DcProtectionTempC    = stopped ? ambient + seed(32, 0.3) : ambient + 14.0 + _genLoadPct * 6.0 + seed(32, 0.3),
+            DcProtectionTempC    = stopped ? ambient + Jitter(32, 0.3) : ambient + 14.0 + _genLoadFrac * 6.0 + Jitter(32, 0.3),
             DcBusVoltageV        = _vdcBusV,
             DcBusCurrentA        = _idcInA,
             DcBusEnergised       = State.MainDcClosed,
@@ -1321,7 +1318,7 @@ public sealed class SolbenexSimulator
 
             // Machine cooling inlet follows the coolant loop.
             GenCoolantTempC      = State.CoolantTempC + 4.0,
-            GenCoolantFlowLpm    = _coolPumpFrac > 0 ? coolFlow * 0.65 + seed(43, 0.8) : 0,
+            GenCoolantFlowLpm    = _coolPumpFrac > 0 ? coolFlow * 0.65 + Jitter(43, 0.8) : 0,
 
             // GenTempC = the AC-machine (stator) temperature.
             GenTempC             = State.StatorTempC,
@@ -1334,7 +1331,7 @@ public sealed class SolbenexSimulator
             QSetpointMvar        = State.QMode == "Manual" ? State.QSetpointMvar : _qVar / 1e6,
             ExcitationPct        = State.ExcitationMode == "Manual" ? State.ExcitationPct
                                    : (State.State is OperationalState.Online or OperationalState.Synchronising
-                                      ? 60.0 + _genLoadPct * 25.0 : 0),
+                                      ? 60.0 + _genLoadFrac * 25.0 : 0),
             PhaseAngleDeg        = State.PhaseAngleDeg,
             SynchroLocked        = Math.Abs(State.PhaseAngleDeg) < 1.5,
 
@@ -1342,8 +1339,8 @@ public sealed class SolbenexSimulator
             MotorPowerInputMw    = _pdcInW / 1e6,
             InertiaGvas          = Config.Shaft.StoredEnergyMjAt(State.ShaftRpm) / 1000.0,
 
-            BearingATempC        = State.BearingTempC + seed(51, 0.3),    // drive-end/aux pair; combined shown on gauge
-            BearingBTempC        = State.BearingTempC + 0.5 + seed(52, 0.3),
+            BearingATempC        = State.BearingTempC + Jitter(51, 0.3),    // drive-end/aux pair; combined shown on gauge
+            BearingBTempC        = State.BearingTempC + 0.5 + Jitter(52, 0.3),
             BrakesArmed          = stopped,
             ThermalTripArmed     = true,
             LubeTripArmed        = !oilLow,
@@ -1364,8 +1361,6 @@ public sealed class SolbenexSimulator
             DcBusWarn            = dcBusWarn,
             AnyWarning           = statorWarn || bearingWarn || oilWarn || gearboxWarn || dcBusWarn,
         };
-
-        return aux;
     }
 
     private void EvaluateProtections(double dt)
@@ -1483,9 +1478,8 @@ public sealed class SolbenexSimulator
         else State.GridFreqDeviationSustainedSec = 0;
 
         // AC over/under-voltage.
-        double acNomVoltage = Config.AcTopology.PhaseCount > 1 ? Config.AcTopology.PhaseToPhaseV : Config.AcTopology.PhaseToGroundV;
-        double voltsPu = acNomVoltage > 0
-                         ? (Config.AcTopology.PhaseCount > 1 ? _vacLLV : _vacV) / acNomVoltage
+        double voltsPu = NominalAcVoltage > 0
+                         ? (Config.AcTopology.PhaseCount > 1 ? _vacLLV : _vacV) / NominalAcVoltage
                          : 1.0;
         if (voltsPu > p.AcOverVoltagePu || voltsPu < p.AcUnderVoltagePu)
         {

@@ -1,5 +1,3 @@
-using SOLBENEX.Sim.Core.Telemetry;
-
 namespace SOLBENEX.Sim.Core.Telemetry;
 
 /// <summary>
