@@ -5,13 +5,13 @@ using System.Windows.Media;
 namespace SOLBENEX.Sim.Wpf.Audio;
 
 /// <summary>
-/// Panel sound set  procedural WAV cues generated in code at startup
+/// Panel sound set — procedural WAV cues generated in code at startup
 /// (toggle, breaker thunk, synchro lock, alarm beep, trip alarm) plus a
 /// machinery hum whose volume tracks the shaft speed.
 /// </summary>
 public sealed class SoundBank
 {
-    private const int Sr = 44100;
+    private const int SampleRate = 44100;
 
     private readonly MediaPlayer _click = new();
     private readonly MediaPlayer _breaker = new();
@@ -48,7 +48,7 @@ public sealed class SoundBank
         }
         catch
         {
-            // No audio device / codec  run silent rather than crash the panel.
+            // No audio device / codec — run silent rather than crash the panel.
             _ok = false;
         }
     }
@@ -150,11 +150,11 @@ public sealed class SoundBank
 
     private static short[] Render(double dur, Func<double, double> wave, Func<double, double> env, double amp)
     {
-        var n = (int)(dur * Sr);
+        var n = (int)(dur * SampleRate);
         var pcm = new short[n];
         for (var i = 0; i < n; i++)
         {
-            var t = i / (double)Sr;
+            var t = i / (double)SampleRate;
             var v = wave(t) * env(t / dur) * amp;
             pcm[i] = (short)(Math.Clamp(v, -1, 1) * 32767);
         }
@@ -172,8 +172,8 @@ public sealed class SoundBank
         w.Write(16);
         w.Write((short)1);
         w.Write((short)1);
-        w.Write(Sr);
-        w.Write(Sr * 2);
+        w.Write(SampleRate);
+        w.Write(SampleRate * 2);
         w.Write((short)2);
         w.Write((short)16);
         w.Write(Encoding.ASCII.GetBytes("data"));
