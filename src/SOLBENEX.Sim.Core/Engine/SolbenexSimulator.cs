@@ -885,11 +885,11 @@ public sealed class SolbenexSimulator
         }
 
         State.DriveTorqueNm = requested;
-        double fLoad    = omega > 1e-3 ? genLoadW / omega : 0;                  // at the shaft
-        double fBrake   = State.BrakeEngaged ? 6.0 * drive.RatedTorqueNm * Math.Max(0, omega)
+        double tLoad    = omega > 1e-3 ? genLoadW / omega : 0;                  // at the shaft
+        double tBrake   = State.BrakeEngaged ? 6.0 * drive.RatedTorqueNm * Math.Max(0, omega)
                                                     / Math.Max(1.0, RpmToRad(Config.SynchronousShaftRpm)) : 0;
 
-        double alpha = (requested - windage - fLoad - fBrake) / jShaft;
+        double alpha = (requested - windage - tLoad - tBrake) / jShaft;
         omega = Math.Max(0, omega + alpha * dt);
         State.ShaftRpm = RadToRpm(omega);
 
@@ -964,9 +964,9 @@ public sealed class SolbenexSimulator
     {
         double eff = Math.Max(0.5, Config.DcDrive.Efficiency);
         bool   shaftLive = State.State is not OperationalState.Stopped && State.State is not OperationalState.Tripped;
-        double pMech = shaftLive ? _pMechW / eff : 0;  // what the DC source / BESS sees on the DC bus
-        DcSourcePower(pMech);
-        StepBess(dt, pMech);
+        double pDcLoadW = shaftLive ? _pMechW / eff : 0;  // what the DC source / BESS sees on the DC bus
+        DcSourcePower(pDcLoadW);
+        StepBess(dt, pDcLoadW);
 
         double stringV = Config.DcSource.StringVoltageV;
         _vdcBusV = State.MainDcClosed
@@ -975,7 +975,7 @@ public sealed class SolbenexSimulator
         _vdcInV = _vdcBusV;
 
         double auxDcW = State.MainDcClosed ? _auxLoadKw * 1000.0 : 0.0;
-        _pdcInW = shaftLive ? pMech : 0;
+        _pdcInW = shaftLive ? pDcLoadW : 0;
         _idcInA = _vdcBusV > 0 ? (_pdcInW + auxDcW) / _vdcBusV : 0;
     }
 
