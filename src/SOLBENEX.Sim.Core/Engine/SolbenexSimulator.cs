@@ -1322,7 +1322,7 @@ public sealed class SolbenexSimulator
 
             // GenTempC = the AC-machine (stator) temperature.
             GenTempC             = State.StatorTempC,
-            GenHeaterOn          = State.StatorTempC < 40.0,
+            GenHeaterOn          = GenHeaterActive,
 
             // Gen field / exciter readouts: manual setpoints when in Manual, otherwise
             // the live values.
