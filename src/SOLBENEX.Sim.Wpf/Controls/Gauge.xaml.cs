@@ -56,7 +56,8 @@ public partial class Gauge : UserControl
     {
         var g = (Gauge)d;
         if (!g.IsLoaded) return;
-        if (e.Property == RedFromProperty) g.BuildRedZone();
+        if (e.Property == RedFromProperty || e.Property == MinimumProperty || e.Property == MaximumProperty)
+            g.BuildRedZone();
         g.Update();
     }
 
