@@ -149,12 +149,15 @@ public partial class LineChart : UserControl
     private void AddLegend(string name, Color c, bool dashed)
     {
         var sp = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 12, 0) };
-        sp.Children.Add(new Shapes.Rectangle
+        var swatch = new Shapes.Line
         {
             Width = 14, Height = 3, VerticalAlignment = VerticalAlignment.Center,
+            X2 = 14, Y1 = 1.5, Y2 = 1.5, StrokeThickness = 3,
             Margin = new Thickness(0, 0, 4, 0),
-            Fill = new SolidColorBrush(c),
-        });
+            Stroke = new SolidColorBrush(c),
+        };
+        if (dashed) swatch.StrokeDashArray = new DoubleCollection { 1.5, 1 };
+        sp.Children.Add(swatch);
         sp.Children.Add(new TextBlock { Text = name, Foreground = Text, FontSize = 10,
             VerticalAlignment = VerticalAlignment.Center });
         Legend.Children.Add(sp);
